@@ -274,6 +274,26 @@ namespace FloorIsLava
             return lines;
         }
 
+        // The survey of the level: its grid, its n largest patches and why each is or isn't lava,
+        // what never became floor, the ceilings over lava and where the largest lava lies.
+        public string Report(int n)
+        {
+            float cell = step * step;
+            var sb = new StringBuilder();
+            sb.AppendLine(string.Format("Survey of {0}: cell {1:F2} m, grid {2} x {3}, footprint {4:F0} m2, scan {5} ms",
+                level != null ? level.name : "?", step, nx, nz, footprint * cell, ms));
+            foreach (var p in patches.OrderByDescending(p => p.area).Take(n))
+                sb.AppendLine(string.Format("  patch {0} {1}: {2:F0} m2, lava {3:F0} m2, {4:F1} m up, cover {5:P0}, {6}",
+                    p.id, p.lava ? "lava" : p.why.Trim(), p.area, p.lavaCells * cell, p.height, p.cover,
+                    p.mats.OrderByDescending(kv => kv.Value).First().Key));
+            if (rejected.Count > 0) sb.AppendLine(TopRejects(n));
+            sb.AppendLine("  still: " + string.Join(", ", stillRejects.Select(kv => kv.Key + " " + kv.Value))
+                + "; see-through: " + string.Join(", ", seeThrough.Select(kv => kv.Key + " " + kv.Value)));
+            sb.Append(Ceilings());
+            foreach (var s in LavaSpots(n)) sb.AppendLine("  lava at " + s);
+            return sb.ToString().TrimEnd();
+        }
+
         public static bool Detail;
 
         public static string[] Watch;
