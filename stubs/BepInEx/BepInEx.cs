@@ -20,9 +20,10 @@ namespace BepInEx
         public string Version { get; }
     }
 
+    // Set by the loader as it starts, before any plug-in.
     public static class Paths
     {
-        public static string ConfigPath = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
+        public static string ConfigPath;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
