@@ -45,12 +45,7 @@ for (int i = 0; i < lines.Count; i++)
                 Run(F(w[4]));
                 break;
             case "mass":
-                var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                go.name = "Mass";
-                go.transform.position = new Vector3(F(w[1]), F(w[2]), F(w[3]));
-                go.transform.localScale = new Vector3(F(w[4]), 1f, F(w[5]));
-                go.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Mass" };
-                mass = go.AddComponent<DEN_DeathFloor>();
+                mass = LevelLoad.Mass(new Vector3(F(w[1]), F(w[2]), F(w[3])), F(w[4]), F(w[5]));
                 Run(0.5f);
                 break;
             case "set":

@@ -49,6 +49,17 @@ public static class LevelLoad
         return levels;
     }
 
+    // The mass, SX by SZ metres, with a renderer and a material of its own.
+    public static DEN_DeathFloor Mass(Vector3 position, float sizeX, float sizeZ)
+    {
+        var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        go.name = "Mass";
+        go.transform.position = position;
+        go.transform.localScale = new Vector3(sizeX, 1f, sizeZ);
+        go.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Mass" };
+        return go.AddComponent<DEN_DeathFloor>();
+    }
+
     static Transform Part(Transform level, Dictionary<string, Transform> parts, string[] w)
     {
         var go = GameObject.CreatePrimitive(PrimitiveType.Cube);

@@ -1,6 +1,8 @@
 // Stand-in for Unity's maths types: vectors, rotations, matrices, bounds, colours and Mathf, with
 // Unity's conventions (left-handed, Euler angles applied Z, X, then Y).
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -153,6 +155,15 @@ namespace UnityEngine
         public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
         public bool Contains(Vector3 p)
             => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        // The smallest box around the points; a zero-sized one at empty when there are none.
+        internal static Bounds Around(IEnumerable<Vector3> points, Vector3 empty)
+        {
+            var list = points.ToList();
+            var b = new Bounds(list.Count > 0 ? list[0] : empty, Vector3.zero);
+            foreach (var p in list) b.Encapsulate(p);
+            return b;
+        }
+
         public void Encapsulate(Vector3 p)
         {
             Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p);

@@ -34,16 +34,7 @@ namespace UnityEngine
         // Each triangle in world space; its front face's normal is Cross(b - a, c - a).
         internal abstract IEnumerable<(Vector3 a, Vector3 b, Vector3 c)> Triangles();
 
-        public Bounds bounds
-        {
-            get
-            {
-                var points = Triangles().SelectMany(t => new[] { t.a, t.b, t.c }).ToList();
-                var b = new Bounds(points.Count > 0 ? points[0] : transform.position, Vector3.zero);
-                foreach (var p in points) b.Encapsulate(p);
-                return b;
-            }
-        }
+        public Bounds bounds => Bounds.Around(Triangles().SelectMany(t => new[] { t.a, t.b, t.c }), transform.position);
 
         internal IEnumerable<(Vector3, Vector3, Vector3)> World(Vector3[] v, IEnumerable<int> idx)
         {

@@ -57,11 +57,7 @@ namespace UnityEngine
             for (int i = 0; i < normals.Length; i++) normals[i] = normals[i].normalized;
         }
 
-        public void RecalculateBounds()
-        {
-            bounds = new Bounds(verts.Length > 0 ? verts[0] : Vector3.zero, Vector3.zero);
-            foreach (var v in verts) bounds.Encapsulate(v);
-        }
+        public void RecalculateBounds() => bounds = Bounds.Around(verts, Vector3.zero);
 
         // Physics keeps its copy; the mesh can no longer be read from scripts.
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
@@ -104,10 +100,7 @@ namespace UnityEngine
                 var mesh = GetComponent<MeshFilter>()?.sharedMesh;
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
                 var m = transform.localToWorldMatrix;
-                var corners = Box.Corners(mesh.bounds.center, mesh.bounds.size).Select(m.MultiplyPoint3x4).ToArray();
-                var b = new Bounds(corners[0], Vector3.zero);
-                foreach (var c in corners) b.Encapsulate(c);
-                return b;
+                return Bounds.Around(Box.Corners(mesh.bounds.center, mesh.bounds.size).Select(m.MultiplyPoint3x4), transform.position);
             }
         }
     }

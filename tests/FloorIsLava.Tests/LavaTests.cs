@@ -33,9 +33,9 @@ public class LavaTests
     // Each test starts from an empty world.
     public LavaTests()
     {
-        if (ENT_Player.playerObject != null) Object.Destroy(ENT_Player.playerObject.gameObject);
-        foreach (var o in Object.FindObjectsByType<M_Level>(FindObjectsSortMode.None)) Object.Destroy(o.gameObject);
-        foreach (var o in Object.FindObjectsByType<DEN_DeathFloor>(FindObjectsSortMode.None)) Object.Destroy(o.gameObject);
+        Clear<M_Level>();
+        Clear<ENT_Player>();
+        Clear<DEN_DeathFloor>();
         Run(0.1f);
     }
 
@@ -282,6 +282,11 @@ public class LavaTests
         return level;
     }
 
+    static void Clear<T>() where T : Component
+    {
+        foreach (var o in Object.FindObjectsByType<T>(FindObjectsSortMode.None)) Object.Destroy(o.gameObject);
+    }
+
     static bool IsLava(M_Level level, float x, float y, float z) => LavaSurfaces.Maps[level].IsLava(new Vector3(x, y, z));
 
     static void Run(float seconds)
@@ -292,19 +297,13 @@ public class LavaTests
     // The game's player respawns: the old object goes.
     static ENT_Player Player(float x, float y, float z)
     {
-        foreach (var o in Object.FindObjectsByType<ENT_Player>(FindObjectsSortMode.None)) Object.Destroy(o.gameObject);
+        Clear<ENT_Player>();
         var player = new GameObject("Player").AddComponent<ENT_Player>();
         player.transform.position = new Vector3(x, y, z);
         return player;
     }
 
-    static DEN_DeathFloor Mass()
-    {
-        var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        go.transform.localScale = new Vector3(20, 1, 10);
-        go.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Mass" };
-        return go.AddComponent<DEN_DeathFloor>();
-    }
+    static DEN_DeathFloor Mass() => LevelLoad.Mass(Vector3.zero, 20, 10);
 
     static string Log(Action action)
     {
