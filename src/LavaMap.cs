@@ -93,7 +93,7 @@ namespace FloorIsLava
             if (ms.Length > 1 && c is MeshCollider mc && mc.sharedMesh != null && mc.sharedMesh.isReadable)
             {
                 multi = true;
-                if (multi && triangle >= 0)
+                if (triangle >= 0)
                 {
                     var mesh = mc.sharedMesh;
                     int vi = triangle * 3, start = 0;
@@ -121,7 +121,7 @@ namespace FloorIsLava
 
         public static string MaterialName(RaycastHit hit, out int queue)
         {
-            return MaterialOf(hit.collider, hit.triangleIndex, out queue, out bool multi);
+            return MaterialOf(hit.collider, hit.triangleIndex, out queue, out _);
         }
 
         static ColInfo Info(Collider c)

@@ -129,10 +129,8 @@ internal class LavaSurfaces : MonoBehaviour
     private IEnumerator Cover(M_Level level)
     {
         busy = true;
-        IEnumerator inner;
-        try { inner = CoverSteps(level); }
+        try { return CoverSteps(level); }
         catch (Exception) { busy = false; nearYou = false; throw; }
-        return inner;
     }
 
     private IEnumerator CoverSteps(M_Level level)
@@ -149,7 +147,7 @@ internal class LavaSurfaces : MonoBehaviour
             // scan ends.
             yield return map.Scan();
             // The level can be destroyed while the scan spans frames.
-            if ((level != null))
+            if (level != null)
             {
                 // Drop the maps of levels that have since been destroyed.
                 List<M_Level> dead = new List<M_Level>();
@@ -327,7 +325,7 @@ internal class LavaSurfaces : MonoBehaviour
         Mesh mesh = new Mesh { name = "FloorIsLava_Skin" };
         // 16-bit indices cannot address more than 65535 vertices, so larger skins switch to
         // 32-bit.
-        if (pos.Length > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+        if (pos.Length > 65000) mesh.indexFormat = IndexFormat.UInt32;
         mesh.vertices = pos;
         mesh.uv = uv;
         mesh.colors32 = col;
@@ -343,8 +341,8 @@ internal class LavaSurfaces : MonoBehaviour
         mr.sharedMaterial = LavaTexture.Material;
         mr.shadowCastingMode = ShadowCastingMode.Off;
         mr.receiveShadows = false;
-        mr.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
-        mr.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
+        mr.lightProbeUsage = LightProbeUsage.Off;
+        mr.reflectionProbeUsage = ReflectionProbeUsage.Off;
 
         Skins++;
     }

@@ -196,7 +196,7 @@ internal static class LavaTexture
                 Color sheenTint = new Color(crust[i], crust[i] * 0.82f, crust[i] * 0.72f);
                 // The last term adds 15% of the ramp colour everywhere, so even cool crust keeps a
                 // faint glow.
-                Color col = sheenTint * (1f - sheen) + c * sheen + c * (0.15f * 1f) ;
+                Color col = sheenTint * (1f - sheen) + c * sheen + c * 0.15f;
                 col.a = 1f;
                 px[i] = col;
             }
@@ -222,10 +222,9 @@ internal static class LavaTexture
         // Unlit so engine lighting doesn't wash it out; the texture already bakes its own glow.
         Shader shader = Shader.Find("Unlit/Texture");
         if (shader == null) shader = Shader.Find("Sprites/Default");
-        Material m = new Material(shader) { name = "FloorIsLava", mainTexture = frames[0] };
-        material = m;
+        material = new Material(shader) { name = "FloorIsLava", mainTexture = frames[0] };
         // Puts the fallback shader in the alpha-test queue, ahead of transparent objects.
-        if (shader.name == "Sprites/Default") m.renderQueue = 2450;
+        if (shader.name == "Sprites/Default") material.renderQueue = 2450;
         FloorIsLavaPlugin.Log.LogInfo($"Lava texture made in {w.ElapsedMilliseconds} ms, shader {shader.name}");
     }
 }
