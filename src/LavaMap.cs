@@ -22,7 +22,7 @@ namespace FloorIsLava
         public int footprint;                       // cells with any hit on the level
         public float bottom;
 
-        // HitMaterial is that mesh's own material; KindMaterial is the level's
+        // mat is that mesh's own material; kind is the level's
         // material for what the floor physically is.
         public struct Sample
         {
@@ -258,7 +258,7 @@ namespace FloorIsLava
                 }
                 // The mean position may fall off the patch, for example inside a ring. The lava
                 // sample nearest to it is reported instead.
-                var rep = sum / Mathf.Max(1, count); var rep2 = rep; string who = ""; float bestSq = float.MaxValue;
+                var mean = sum / Mathf.Max(1, count); var nearest = mean; string who = ""; float bestSq = float.MaxValue;
                 for (int i = 0; i < columns.Length; i++)
                 {
                     if (columns[i] == null) continue;
@@ -266,10 +266,10 @@ namespace FloorIsLava
                     {
                         if (!s.lava || s.patch != p.id) continue;
                         var c = CellCentre(i); c.y = s.y;
-                        if ((c - rep).sqrMagnitude < bestSq) { bestSq = (c - rep).sqrMagnitude; rep2 = c; who = s.col != null ? s.col.name : "?"; }
+                        if ((c - mean).sqrMagnitude < bestSq) { bestSq = (c - mean).sqrMagnitude; nearest = c; who = s.col != null ? s.col.name : "?"; }
                     }
                 }
-                lines.Add(string.Format("{0:F2};{1:F2};{2:F2};{3:F0};{4}", rep2.x, rep2.y, rep2.z, p.lavaCells * step * step, who));
+                lines.Add(string.Format("{0:F2};{1:F2};{2:F2};{3:F0};{4}", nearest.x, nearest.y, nearest.z, p.lavaCells * step * step, who));
             }
             return lines;
         }
@@ -361,7 +361,7 @@ namespace FloorIsLava
             nz = Mathf.Max(1, Mathf.CeilToInt(bounds.size.z / step));
             columns = new List<Sample>[nx * nz];
 
-            float minUp = Mathf.Cos(FloorIsLavaPlugin.MaxSlope.Value * Mathf.Deg2Rad);
+            float minUp = FloorIsLavaPlugin.MinUp;
             float top = bounds.max.y + 1f, depth = bounds.size.y + 2f;
             bottom = float.MaxValue;
             bool backfaces = Physics.queriesHitBackfaces;

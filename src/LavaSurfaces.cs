@@ -237,7 +237,7 @@ internal class LavaSurfaces : MonoBehaviour
         Matrix4x4 nrm = ltw.inverse.transpose;
         // This is the smallest upward normal component still counted as floor. 45 degrees gives
         // about 0.707.
-        float slope = Mathf.Cos(FloorIsLavaPlugin.MaxSlope.Value * Mathf.Deg2Rad);
+        float minUp = FloorIsLavaPlugin.MinUp;
 
         Vector3[] local = m.vertices;
         List<Vector3> verts = new List<Vector3>();
@@ -252,7 +252,7 @@ internal class LavaSurfaces : MonoBehaviour
                 Vector3 a = local[idx[i]], b = local[idx[i + 1]], c = local[idx[i + 2]];
                 Vector3 wn = nrm.MultiplyVector(Vector3.Cross(b - a, c - a));
                 // The length check drops zero-area triangles before they are normalised.
-                if (wn.sqrMagnitude < 1e-12f || wn.normalized.y < slope) continue; // walls and steep slopes are not covered
+                if (wn.sqrMagnitude < 1e-12f || wn.normalized.y < minUp) continue; // walls and steep slopes are not covered
 
                 Vector3 wa = ltw.MultiplyPoint3x4(a), wb = ltw.MultiplyPoint3x4(b), wc = ltw.MultiplyPoint3x4(c);
                 // Splitting happens in world space, so the step is measured in world units.

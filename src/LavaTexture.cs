@@ -17,7 +17,7 @@ internal static class LavaTexture
     private static int shown = -1;
     private static Texture2D[] frames;
     private static Material material;
-    private static readonly List<Material> also = new List<Material>();
+    private static readonly List<Material> painted = new List<Material>();
 
     public static Material Material
     {
@@ -42,8 +42,8 @@ internal static class LavaTexture
         shown = f;
         material.mainTexture = frames[f];
         // Unity's null check drops destroyed materials, so none is written to after it is gone.
-        also.RemoveAll(m => m == null);
-        foreach (Material m in also) m.mainTexture = frames[f];
+        painted.RemoveAll(m => m == null);
+        foreach (Material m in painted) m.mainTexture = frames[f];
     }
 
     // Gives another material the lava texture and keeps it animated along with ours.
@@ -53,7 +53,7 @@ internal static class LavaTexture
         if (material == null) Make();
         // Sets the current frame now, because Tick does nothing until the index next changes.
         m.mainTexture = frames[(int)(Time.time / FrameSeconds) % Frames];
-        if (!also.Contains(m)) also.Add(m);
+        if (!painted.Contains(m)) painted.Add(m);
     }
 
     // ------------------------------------------------------------------ texture
@@ -150,11 +150,11 @@ internal static class LavaTexture
                     for (int ci = -1; ci <= Cells; ci++)
                     {
                         Vector2 p = pts[(cj + Cells) % Cells * Cells + (ci + Cells) % Cells];
-                        float dx2 = uu - (ci + p.x) / Cells;
-                        float dy2 = vv - (cj + p.y) / Cells;
+                        float dx = uu - (ci + p.x) / Cells;
+                        float dy = vv - (cj + p.y) / Cells;
                         // Scaled to cell units. The starting 9 in d1 and d2 lies above any
                         // distance found here.
-                        float d = Mathf.Sqrt(dx2 * dx2 + dy2 * dy2) * Cells;
+                        float d = Mathf.Sqrt(dx * dx + dy * dy) * Cells;
                         if (d < d1) { d2 = d1; d1 = d; } else if (d < d2) d2 = d;
                     }
 
