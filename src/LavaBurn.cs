@@ -1,7 +1,3 @@
-using System;
-using System.Linq;
-using BepInEx;
-using BepInEx.Logging;
 using UnityEngine;
 using static FloorIsLava.FloorIsLavaPlugin;
 

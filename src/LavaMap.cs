@@ -1,5 +1,3 @@
-using BepInEx.Configuration;
-using HarmonyLib;
 using System;
 using System.Collections;
 using System.Collections.Generic;
