@@ -58,13 +58,8 @@ public class M_Level : MonoBehaviour
     public Bounds CalculateBounds()
     {
         var toLocal = transform.localToWorldMatrix.inverse;
-        var points = GetComponentsInChildren<Collider>().Select(c => c.bounds)
-            .SelectMany(b => Enumerable.Range(0, 8).Select(i => new Vector3(
-                (i & 1) > 0 ? b.max.x : b.min.x, (i & 2) > 0 ? b.max.y : b.min.y, (i & 4) > 0 ? b.max.z : b.min.z)))
-            .Select(toLocal.MultiplyPoint3x4).ToList();
-        var bounds = new Bounds(points.FirstOrDefault(), Vector3.zero);
-        foreach (var p in points) bounds.Encapsulate(p);
-        return bounds;
+        return Bounds.Around(GetComponentsInChildren<Collider>().Select(c => c.bounds)
+            .SelectMany(b => Box.Corners(b.center, b.size)).Select(toLocal.MultiplyPoint3x4), Vector3.zero);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
