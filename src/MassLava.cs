@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace FloorIsLava;
@@ -14,6 +15,8 @@ internal static class MassLava
     // Called once the mass starts, only while Enabled and LavaMass are on.
     internal static void Start(DEN_DeathFloor mass)
     {
+        // A destroyed mass gets no more Updates, so its entry is dropped here.
+        foreach (DEN_DeathFloor gone in painted.Keys.Where(m => m == null).ToList()) painted.Remove(gone);
         Renderer[] renderers = mass.GetComponentsInChildren<Renderer>();
         // Each renderer's own material, so the game's shared one stays as it is.
         foreach (Renderer r in renderers) LavaTexture.Paint(r.material);
@@ -24,9 +27,7 @@ internal static class MassLava
     // Called every frame for every mass: the tiling follows the mass as it moves or grows.
     internal static void Update(DEN_DeathFloor mass)
     {
-        if (!painted.TryGetValue(mass, out Renderer[] renderers)) return;
-        if (mass == null) { painted.Remove(mass); return; }
-        Fit(renderers);
+        if (painted.TryGetValue(mass, out Renderer[] renderers)) Fit(renderers);
     }
 
     private static void Fit(Renderer[] renderers)
